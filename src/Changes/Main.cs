@@ -11,7 +11,7 @@ using RoR2.Orbs;
 using RoR2.PostProcessing;
 using RoR2.Projectile;
 using RoR2.Skills;
-using RoR2BepInExPack.GameAssetPathsBetter;
+using GameAssetPathsBetter = RoR2BepInExPack.GameAssetPathsBetter;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -188,6 +188,8 @@ namespace BetterMithrix.Changes
             hooks.Add(new Hook(spawnhook, OnMithrixSpawn));
             var phase2enter = AccessTools.Method(typeof(Phase2), nameof(Phase2.OnEnter));
             hooks.Add(new Hook(phase2enter, OnPhase2Enter));
+            var phase2exit = AccessTools.Method(typeof(Phase2), nameof(Phase2.OnExit));
+            hooks.Add(new Hook(phase2exit, OnPhase2Exit));
             var phase3spawn = AccessTools.Method(typeof(Phase3), nameof(Phase3.OnSpawnedServer));
             hooks.Add(new Hook(phase3spawn, OnPhase3Spawned));
             var phase4enter = AccessTools.Method(typeof(Phase4), nameof(Phase4.OnEnter));
@@ -2061,7 +2063,7 @@ namespace BetterMithrix.Changes
                 projectileController = GetComponent<ProjectileController>();
                 orbitPoint = transform.position;
 
-                currentAngle = Mathf.Atan2(transform.forward.x, transform.forward.z) * Mathf.Rad2Deg;
+                currentAngle = Mathf.Atan2(transform.forward.z, transform.forward.x) * Mathf.Rad2Deg;
             }
 
             public Vector3 GetPointOnCircle(Vector3 center, float radius, float angle)

@@ -77,9 +77,8 @@ namespace BetterMithrix.Modules
 			fistFireChildren.childProjectilePrefab = karmaFireChildren.childProjectilePrefab;
 			fistFireChildren.childProcCoefficient = karmaFireChildren.childProcCoefficient;
 			fistFireChildren.count = karmaFireChildren.count + 3;
-			// The counts are integers, so the ratio truncates. A base of 6 gives 9 / 6 = 1,
-			// leaving the duration unchanged, and a base of 0 throws.
-			fistFireChildren.duration = karmaFireChildren.duration * (fistFireChildren.count / karmaFireChildren.count);
+			// The ratio is taken as a float, so a base of 6 gives 9 / 6 = 1.5 times the duration.
+			fistFireChildren.duration = karmaFireChildren.duration * ((float)fistFireChildren.count / karmaFireChildren.count);
 			// Keeps the wave alive after its children are fired.
 			fistFireChildren.doNotDestroyOnDuration = true;
 			fistFireChildren.ignoreParentForChainController = karmaFireChildren.ignoreParentForChainController;
