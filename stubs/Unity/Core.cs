@@ -45,6 +45,7 @@ namespace UnityEngine
         private bool active = true;
         public int layer;
         public Transform transform { get; }
+        public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
