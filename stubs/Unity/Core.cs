@@ -32,6 +32,10 @@ namespace UnityEngine
         // Deferred to the end of the current Simulation step when called inside one, else immediate.
         public static void Destroy(Object obj) => Simulation.Destroy(obj, Simulation.inStep);
         public static void DestroyImmediate(Object obj) => Simulation.Destroy(obj, false);
+
+        // The live, active scene components of type T (tests find effects the plugin instantiates).
+        public static T[] FindObjectsOfType<T>() where T : Component =>
+            Simulation.objects.Where(g => g && g.live && g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).Where(c => c).ToArray();
     }
 #pragma warning restore CS0660, CS0661
 
