@@ -207,9 +207,7 @@ namespace UnityEngine
     public static partial class Time
     {
         public static float fixedDeltaTime => 0.02f;
-        public static float deltaTime => fixedDeltaTime;
         public static float time => (float)(Simulation.steps * 0.02);
-        public static float fixedTime => time;
     }
 
     public partial class WaitForSeconds

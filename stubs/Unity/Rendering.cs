@@ -48,7 +48,6 @@ namespace UnityEngine
             get => slots.Length > 0 ? slots[0] : null;
             set { slots = slots.Length > 0 ? (Material[])slots.Clone() : new Material[1]; slots[0] = value; }
         }
-        public Material[] sharedMaterials { get => (Material[])slots.Clone(); set => slots = (Material[])value.Clone(); }
 
         // Reading gives this renderer its own copy of the material (once; later reads return that copy).
         public Material material { get => slots.Length > 0 ? Own(0) : null; set => sharedMaterial = value; }

@@ -88,8 +88,6 @@ namespace RoR2.CharacterAI
     {
         public string customName;
         public float maxUserHealthFraction = float.PositiveInfinity;
-        public float minUserHealthFraction = float.NegativeInfinity;
         public float maxDistance = float.PositiveInfinity;
-        public float minDistance;
     }
 }
