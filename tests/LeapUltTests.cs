@@ -7,6 +7,7 @@ using EntityStates.BrotherMonster;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 namespace BetterMithrix.Tests
@@ -39,6 +40,10 @@ namespace BetterMithrix.Tests
             var before = C.ToArray();
             C[0].GetBody().healthComponent.Suicide();
             Simulation.Step();
+            NetworkServer.active = false; // a client's sky spawn leaves the slot to the server
+            M(b).SetState(new SkySpawnState());
+            NetworkServer.active = true;
+            Assert.False(C[0]);
             StandInHost.SetKarma(6);
             M(b).SetState(new SkySpawnState());
             Assert.True(C[0] && C[0] != before[0]);
@@ -222,6 +227,12 @@ namespace BetterMithrix.Tests
             Assert.True(b.HasBuff(RoR2Content.Buffs.ArmorBoost));
             Simulation.Run(0.3f);
             Assert.False(b.HasBuff(RoR2Content.Buffs.ArmorBoost));
+            NetworkServer.active = false; // a client's slam fires no ring and leaves buff and stock
+            b.AddBuff(BuffDefs.FireWaveBuff);
+            M(b).SetState(new FistSlam());
+            Simulation.Step();
+            NetworkServer.active = true;
+            Assert.Equal((12, 1, true), (F(Projectiles.fireRingCrystalPrefab).Count, b.skillLocator.secondary.stock, b.HasBuff(BuffDefs.FireWaveBuff)));
         }
 
         [Fact]

@@ -111,6 +111,8 @@ namespace BetterMithrix.Changes
 
             public static void SpawnConstructs()
             {
+                // Only the server spawns masters; a client's spawn returns no instance.
+                if (!NetworkServer.active) return;
                 for (int i = 0; i < 4; i++)
                 {
                     // A slot is refilled when it is null or its master has been destroyed, since
@@ -1573,7 +1575,8 @@ namespace BetterMithrix.Changes
             self.fixedAge += self.GetDeltaTime();
             if (self.modelAnimator && self.modelAnimator.GetFloat("fist.hitBoxActive") > 0.5f && !self.hasAttacked)
             {
-                if (hasfireWaveBuff)
+                // The fire ring version runs on the authority alone; other peers fire nothing.
+                if (hasfireWaveBuff && self.isAuthority)
                 {
                     // The buff is used up here, so only one slam per LunarWispAttack cast becomes
                     // the fire ring version.
@@ -1601,7 +1604,7 @@ namespace BetterMithrix.Changes
                     self.skillLocator.secondary.AddOneStock();
                 }
 
-                else
+                else if (!hasfireWaveBuff)
                 {
                     if (self.chargeInstance)
                     {
@@ -1877,11 +1880,11 @@ namespace BetterMithrix.Changes
             if (self.isAuthority)
             {
                 CharacterBody target = null;
-                if (self.GetComponent<RoR2.CharacterAI.BaseAI>() != null && self.GetComponent<RoR2.CharacterAI.BaseAI>().currentEnemy != null)
+                if (self.characterBody.master.GetComponent<RoR2.CharacterAI.BaseAI>() != null && self.characterBody.master.GetComponent<RoR2.CharacterAI.BaseAI>().currentEnemy != null)
                 {
-                    target = self.GetComponent<RoR2.CharacterAI.BaseAI>().currentEnemy.characterBody;
+                    target = self.characterBody.master.GetComponent<RoR2.CharacterAI.BaseAI>().currentEnemy.characterBody;
                 }
-                // Falls back to the first player's body when no AI enemy is found on this object.
+                // Falls back to the first player's body when the master's AI has no enemy.
                 if (target == null && PlayerCharacterMasterController.instances.Count > 0)
                 {
                     target = PlayerCharacterMasterController.instances[0].master.GetBody();
@@ -2536,9 +2539,9 @@ namespace BetterMithrix.Changes
             // Resets the crystal wave rotation for the new phase.
             waveCounter = 0;
             orig(self);
-            // Both zones are created only once, at the arena centre, with their radius set to 145
-            // before spawning. Later phase 4 entries reuse them.
-            if (!safeZoneInstance)
+            // Both zones are created only once, on the server, at the arena centre, with their radius
+            // set to 145 before spawning. Later phase 4 entries reuse them.
+            if (NetworkServer.active && !safeZoneInstance)
             {
                 safeZoneInstance = UnityEngine.Object.Instantiate<GameObject>(zonePrefab, self.childLocator.FindChild("CenterOfArena").position, self.childLocator.FindChild("CenterOfArena").rotation);
                 safeZoneInstance.GetComponent<SphereZone>().radius = 145f;

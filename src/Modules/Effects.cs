@@ -302,7 +302,8 @@ namespace BetterMithrix.Modules
             }
             newObject.GetComponent<RoR2.Tracer>().speed = speed.HasValue ? speed.Value : newObject.GetComponent<RoR2.Tracer>().speed;
             newObject.GetComponent<RoR2.Tracer>().length = length.HasValue ? length.Value : newObject.GetComponent<RoR2.Tracer>().length;
-            newObject.Recolor(color1, color2, widthMult);
+            newObject.Recolor(color1, color2);
+            newObject.Resize(widthMult);
             CreateAndAddEffectDef(newObject);
             return newObject;
         }

@@ -65,7 +65,7 @@ namespace RoR2
         // Makes the master, sets its team from the request, and spawns its body at the position.
         public SpawnResult DoSpawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest spawnRequest)
         {
-            if (!prefab) return default;
+            if (!prefab || !NetworkServer.active) return default;
             GameObject instance = Instantiate(prefab, position, rotation);
             CharacterMaster master = instance.GetComponent<CharacterMaster>();
             if (master)
