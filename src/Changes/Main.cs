@@ -25,51 +25,51 @@ namespace BetterMithrix.Changes
 {
     public class Main
     {
-        private static GameObject shockwavePrefab = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherSunderWave_prefab).WaitForCompletion();
-        private static GameObject shockwaveGhost = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherSunderWaveGhost_prefab).WaitForCompletion();
-        private static GameObject shockwavePrefab2 = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherSunderWave__Energized_prefab).WaitForCompletion();
-        private static GameObject shockwaveGhost2 = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherSunderWave__Energized_Ghost_prefab).WaitForCompletion();
-        private static GameObject shardPrefab = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.LunarShardProjectile_prefab).WaitForCompletion();
-        private static GameObject shardPrefab2 = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarShardProjectileKarma_prefab).WaitForCompletion();
-        private static GameObject ultLineGhost = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherUltLineGhost_prefab).WaitForCompletion();
-        private static GameObject ultTubePrefab = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherUltTubeProjectile_prefab).WaitForCompletion();
-        private static GameObject flamePillarPrefab = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherFirePillar_prefab).WaitForCompletion();
-        private static GameObject crawlerPrefab1 = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarCrawlerLeft_prefab).WaitForCompletion();
-        private static GameObject crawlerPrefab2 = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarCrawlerRight_prefab).WaitForCompletion();
-        private static GameObject crawlerPrefab3 = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarCrawlerWeaponSlam_prefab).WaitForCompletion();
-        private static GameObject crawlerGhost = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarCrawlerGhost_prefab).WaitForCompletion();
-        private static GameObject crystalTrailPrefab = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother_Karma.KarmaSpikeCrawler__XXSmall__Spiraling_prefab).WaitForCompletion();
-        private static GameObject crystalBlastPrefab = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother_Karma.KarmaSpikeBreakEffect_prefab).WaitForCompletion();
-        private static GameObject crystalPrefab = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother_Karma.KarmaSpikeXSmall_prefab).WaitForCompletion();
+        private static GameObject shockwavePrefab = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherSunderWave_prefab).WaitForCompletion();
+        private static GameObject shockwaveGhost = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherSunderWaveGhost_prefab).WaitForCompletion();
+        private static GameObject shockwavePrefab2 = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherSunderWave__Energized_prefab).WaitForCompletion();
+        private static GameObject shockwaveGhost2 = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherSunderWave__Energized_Ghost_prefab).WaitForCompletion();
+        private static GameObject shardPrefab = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.LunarShardProjectile_prefab).WaitForCompletion();
+        private static GameObject shardPrefab2 = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarShardProjectileKarma_prefab).WaitForCompletion();
+        private static GameObject ultLineGhost = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherUltLineGhost_prefab).WaitForCompletion();
+        private static GameObject ultTubePrefab = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherUltTubeProjectile_prefab).WaitForCompletion();
+        private static GameObject flamePillarPrefab = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherFirePillar_prefab).WaitForCompletion();
+        private static GameObject crawlerPrefab1 = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarCrawlerLeft_prefab).WaitForCompletion();
+        private static GameObject crawlerPrefab2 = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarCrawlerRight_prefab).WaitForCompletion();
+        private static GameObject crawlerPrefab3 = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarCrawlerWeaponSlam_prefab).WaitForCompletion();
+        private static GameObject crawlerGhost = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarCrawlerGhost_prefab).WaitForCompletion();
+        private static GameObject crystalTrailPrefab = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother_Karma.KarmaSpikeCrawler__XXSmall__Spiraling_prefab).WaitForCompletion();
+        private static GameObject crystalBlastPrefab = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother_Karma.KarmaSpikeBreakEffect_prefab).WaitForCompletion();
+        private static GameObject crystalPrefab = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother_Karma.KarmaSpikeXSmall_prefab).WaitForCompletion();
 
-        private static GameObject mithrixMaster = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherMaster_prefab).WaitForCompletion();
-        private static GameObject mithrixHurtMaster = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherHurtMaster_prefab).WaitForCompletion();
-        private static GameObject mithrixThroneMaster = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherThroneMaster_prefab).WaitForCompletion();
-        private static GameObject mithrixBody = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherBody_prefab).WaitForCompletion();
-        private static GameObject mithrixHurtBody = Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_Brother.BrotherHurtBody_prefab).WaitForCompletion();
-        private static SkillDef bashSkill = Addressables.LoadAssetAsync<SkillDef>((string)GameAssetPathsBetter.RoR2_Base_Brother.SprintBash_asset).WaitForCompletion();
-        private static SkillDef giftSkill = Addressables.LoadAssetAsync<SkillDef>((string)GameAssetPathsBetter.RoR2_Base_Brother.ItemGift_asset).WaitForCompletion();
-        private static SkillDef fistSkill = Addressables.LoadAssetAsync<SkillDef>((string)GameAssetPathsBetter.RoR2_Base_Brother.FistSlam_asset).WaitForCompletion();
-        private static SkillDef spikeSkill2 = Addressables.LoadAssetAsync<SkillDef>((string)GameAssetPathsBetter.RoR2_Base_Brother.FireLunarShardsHurt_asset).WaitForCompletion();
-        private static SkillDef mortarSkill = Addressables.LoadAssetAsync<SkillDef>((string)GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarExploderMortarStorm_asset).WaitForCompletion();
-        private static SkillDef wispSkill = Addressables.LoadAssetAsync<SkillDef>((string)GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarWispAttack_asset).WaitForCompletion();
-        private static BrotherUltPattern staticPattern = Addressables.LoadAssetAsync<BrotherUltPattern>((string)GameAssetPathsBetter.RoR2_Base_Brother.Ult_default_asset).WaitForCompletion();
-        private static CharacterSpawnCard exploderSpawnCard = Addressables.LoadAssetAsync<CharacterSpawnCard>((string)GameAssetPathsBetter.RoR2_Base_LunarExploder.cscLunarExploder_asset).WaitForCompletion();
-        private static CharacterSpawnCard golemSpawnCard = Addressables.LoadAssetAsync<CharacterSpawnCard>((string)GameAssetPathsBetter.RoR2_Base_LunarGolem.cscLunarGolem_asset).WaitForCompletion();
-        private static CharacterSpawnCard wispSpawnCard = Addressables.LoadAssetAsync<CharacterSpawnCard>((string)GameAssetPathsBetter.RoR2_Base_LunarWisp.cscLunarWisp_asset).WaitForCompletion();
+        private static GameObject mithrixMaster = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherMaster_prefab).WaitForCompletion();
+        private static GameObject mithrixHurtMaster = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherHurtMaster_prefab).WaitForCompletion();
+        private static GameObject mithrixThroneMaster = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherThroneMaster_prefab).WaitForCompletion();
+        private static GameObject mithrixBody = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherBody_prefab).WaitForCompletion();
+        private static GameObject mithrixHurtBody = Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_Brother.BrotherHurtBody_prefab).WaitForCompletion();
+        private static SkillDef bashSkill = Addressables.LoadAssetAsync<SkillDef>(GameAssetPathsBetter.RoR2_Base_Brother.SprintBash_asset).WaitForCompletion();
+        private static SkillDef giftSkill = Addressables.LoadAssetAsync<SkillDef>(GameAssetPathsBetter.RoR2_Base_Brother.ItemGift_asset).WaitForCompletion();
+        private static SkillDef fistSkill = Addressables.LoadAssetAsync<SkillDef>(GameAssetPathsBetter.RoR2_Base_Brother.FistSlam_asset).WaitForCompletion();
+        private static SkillDef spikeSkill2 = Addressables.LoadAssetAsync<SkillDef>(GameAssetPathsBetter.RoR2_Base_Brother.FireLunarShardsHurt_asset).WaitForCompletion();
+        private static SkillDef mortarSkill = Addressables.LoadAssetAsync<SkillDef>(GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarExploderMortarStorm_asset).WaitForCompletion();
+        private static SkillDef wispSkill = Addressables.LoadAssetAsync<SkillDef>(GameAssetPathsBetter.RoR2_Base_Brother_Karma.LunarWispAttack_asset).WaitForCompletion();
+        private static BrotherUltPattern staticPattern = Addressables.LoadAssetAsync<BrotherUltPattern>(GameAssetPathsBetter.RoR2_Base_Brother.Ult_default_asset).WaitForCompletion();
+        private static CharacterSpawnCard exploderSpawnCard = Addressables.LoadAssetAsync<CharacterSpawnCard>(GameAssetPathsBetter.RoR2_Base_LunarExploder.cscLunarExploder_asset).WaitForCompletion();
+        private static CharacterSpawnCard golemSpawnCard = Addressables.LoadAssetAsync<CharacterSpawnCard>(GameAssetPathsBetter.RoR2_Base_LunarGolem.cscLunarGolem_asset).WaitForCompletion();
+        private static CharacterSpawnCard wispSpawnCard = Addressables.LoadAssetAsync<CharacterSpawnCard>(GameAssetPathsBetter.RoR2_Base_LunarWisp.cscLunarWisp_asset).WaitForCompletion();
         public static GameObject constructBody;
         public static GameObject constructMaster;
         public static SpawnCard constructCard;
         public static GameObject spawnPosPrefab = PrefabAPI.CreateEmptyPrefab("BraleriaMithrixSpawnPosPrefab");
-        public static GameObject fogPrefab = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_Base_arena.ArenaFogDamager_prefab).WaitForCompletion(), "BraleriaMithrixFogDamagePrefab");
+        public static GameObject fogPrefab = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_arena.ArenaFogDamager_prefab).WaitForCompletion(), "BraleriaMithrixFogDamagePrefab");
         public FogDamageController fogDamageController;
-        public static GameObject zonePrefab = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_DLC4.DreadFogSafeZone_prefab).WaitForCompletion(), "BraleriaMithrixFogSafeZonePrefab");
+        public static GameObject zonePrefab = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_DLC4.DreadFogSafeZone_prefab).WaitForCompletion(), "BraleriaMithrixFogSafeZonePrefab");
         public GameObject safeZoneInstance;
-        public static GameObject zonePrefab2 = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>((string)GameAssetPathsBetter.RoR2_DLC4.DreadFogSafeZone_prefab).WaitForCompletion(), "BraleriaMithrixFogSafeZonePrefab2");
+        public static GameObject zonePrefab2 = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_DLC4.DreadFogSafeZone_prefab).WaitForCompletion(), "BraleriaMithrixFogSafeZonePrefab2");
         public GameObject safeZoneInstance2;
         public GameObject fogInstance;
-        public static Material zoneMat = Addressables.LoadAssetAsync<Material>((string)GameAssetPathsBetter.RoR2_Base_moon.matMoonArenaWall_mat).WaitForCompletion();
-        public static Material zoneMat2 = Addressables.LoadAssetAsync<Material>((string)GameAssetPathsBetter.RoR2_Base_Brother_Karma.matLunarTornado_mat).WaitForCompletion();
+        public static Material zoneMat = Addressables.LoadAssetAsync<Material>(GameAssetPathsBetter.RoR2_Base_moon.matMoonArenaWall_mat).WaitForCompletion();
+        public static Material zoneMat2 = Addressables.LoadAssetAsync<Material>(GameAssetPathsBetter.RoR2_Base_Brother_Karma.matLunarTornado_mat).WaitForCompletion();
         public static List<Hook> hooks = new List<Hook>();
         public static List<ILHook> ILhooks = new List<ILHook>();
         public static Vector3[] exploderPositions = new Vector3[]
@@ -120,7 +120,6 @@ namespace BetterMithrix.Changes
                     // never duplicated.
                     if (constructs[i] == null)
                     {
-                        SpawnCard spawnCard = exploderSpawnCard;
                         Vector3 position = exploderPositions[i];
                         Quaternion rotation = Quaternion.identity;
                         // Direct placement puts each exploder exactly at its fixed arena position.
@@ -130,7 +129,7 @@ namespace BetterMithrix.Changes
                             placementMode = DirectorPlacementRule.PlacementMode.Direct
                         }, Run.instance.runRNG);
                         spawnRequest.teamIndexOverride = TeamIndex.Monster;
-                        SpawnCard.SpawnResult result = spawnCard.DoSpawn(position, rotation, spawnRequest);
+                        SpawnCard.SpawnResult result = exploderSpawnCard.DoSpawn(position, rotation, spawnRequest);
                         GameObject spawnedMonster = result.spawnedInstance;
                         NetworkServer.Spawn(spawnedMonster);
                         constructs[i] = spawnedMonster.gameObject.GetComponent<CharacterMaster>();
@@ -318,9 +317,8 @@ namespace BetterMithrix.Changes
             }
             foreach (ParticleSystemRenderer psr in shockwaveGhost.GetComponentsInChildren<ParticleSystemRenderer>())
             {
-                Color originalColor;
                 Color color = new Color(0.4f, 0.6f, 1f, 1f);
-                originalColor = new Color(0.3f, 0.4f, 1f, 1f);
+                Color originalColor = new Color(0.3f, 0.4f, 1f, 1f);
                 foreach (Material material in psr.materials)
                 {
                     material.color = color;
@@ -726,7 +724,6 @@ namespace BetterMithrix.Changes
         /// </summary>
         private void OnSkillRecharge(Action<GenericSkill, float, bool> orig, GenericSkill self, float dt, bool continuous)
         {
-            float noRechargeDt = dt;
             if (self && self.characterBody && self.characterBody.inventory && self.characterBody.name.Contains("LunarGolem"))
             {
                 int attackSpeedStacks = self.characterBody.inventory.GetItemCountEffective(RoR2Content.Items.BoostAttackSpeed);
@@ -852,7 +849,7 @@ namespace BetterMithrix.Changes
                                 fireProjectileInfo.owner = self.gameObject;
                                 fireProjectileInfo.damage = 3f * self.damageStat;
                                 fireProjectileInfo.crit = Util.CheckRoll(self.critStat, self.characterBody.master);
-                                fireProjectileInfo.damageTypeOverride = new DamageTypeCombo?(new DamageTypeCombo(DamageType.IgniteOnHit, DamageTypeExtended.Generic, DamageSource.Primary));
+                                fireProjectileInfo.damageTypeOverride = new DamageTypeCombo(DamageType.IgniteOnHit, DamageTypeExtended.Generic, DamageSource.Primary);
                                 ProjectileManager.instance.FireProjectile(fireProjectileInfo);
                             }
                             int waveNum = flag ? EntityStates.BrotherMonster.ExitSkyLeap.waveProjectileCount : EntityStates.BrotherMonster.WeaponSlam.waveProjectileCount;
@@ -2272,7 +2269,7 @@ namespace BetterMithrix.Changes
             public override void Begin()
             {
                 if (this.targetBody == null
-                    || (GameObject)this.targetBody.gameObject == null
+                    || this.targetBody.gameObject == null
                     || this.attackerBody == null) return;
 
                 GravityManager manager = this.targetBody.gameObject.GetComponent<GravityManager>();
