@@ -41,9 +41,9 @@ namespace BetterMithrix
                     {
 						// Assigning a shader resets the material's render queue, so the bundle's
 						// value is saved and restored around it.
-						var cachedProperty = m.renderQueue;
+						var cachedRenderQueue = m.renderQueue;
 						m.shader = s;
-						m.renderQueue = cachedProperty;
+						m.renderQueue = cachedRenderQueue;
 					}
 				}
 			}

@@ -243,13 +243,13 @@ namespace BetterMithrix.Changes
 
             var fistenter = AccessTools.Method(typeof(EntityStates.BrotherMonster.FistSlam), nameof(EntityStates.BrotherMonster.FistSlam.OnEnter));
             hooks.Add(new Hook(fistenter, OnFistSlamEnter));
-            var fistexit = AccessTools.Method(typeof(EntityStates.BrotherMonster.FistSlam), nameof(EntityStates.BrotherMonster.FistSlam.FixedUpdate));
-            hooks.Add(new Hook(fistexit, OnFistSlamUpdate));
+            var fistupdate = AccessTools.Method(typeof(EntityStates.BrotherMonster.FistSlam), nameof(EntityStates.BrotherMonster.FistSlam.FixedUpdate));
+            hooks.Add(new Hook(fistupdate, OnFistSlamUpdate));
 
-            var storm1enter = AccessTools.Method(typeof(EntityStates.BrotherMonster.Weapon.LunarWispAttack), nameof(EntityStates.BrotherMonster.Weapon.LunarWispAttack.OnEnter));
-            hooks.Add(new Hook(storm1enter, OnFireRingSkillEnter));
-            var storm1update = AccessTools.Method(typeof(EntityStates.BrotherMonster.Weapon.LunarWispAttack), nameof(EntityStates.BrotherMonster.Weapon.LunarWispAttack.FixedUpdate));
-            hooks.Add(new Hook(storm1update, OnFireRingSkillUpdate));
+            var wispattackenter = AccessTools.Method(typeof(EntityStates.BrotherMonster.Weapon.LunarWispAttack), nameof(EntityStates.BrotherMonster.Weapon.LunarWispAttack.OnEnter));
+            hooks.Add(new Hook(wispattackenter, OnFireRingSkillEnter));
+            var wispattackupdate = AccessTools.Method(typeof(EntityStates.BrotherMonster.Weapon.LunarWispAttack), nameof(EntityStates.BrotherMonster.Weapon.LunarWispAttack.FixedUpdate));
+            hooks.Add(new Hook(wispattackupdate, OnFireRingSkillUpdate));
 
             var stormenter = AccessTools.Method(typeof(EntityStates.BrotherMonster.Weapon.LunarExploderMortarStorm), nameof(EntityStates.BrotherMonster.Weapon.LunarExploderMortarStorm.OnEnter));
             hooks.Add(new Hook(stormenter, OnMortarEnter));
@@ -350,19 +350,19 @@ namespace BetterMithrix.Changes
 
             // Each level of the path is checked, so a missing child leaves the decal in place
             // instead of throwing.
-            var indicator = ultLineGhost.transform.Find("Size");
-            if (indicator != null)
+            var size = ultLineGhost.transform.Find("Size");
+            if (size != null)
             {
                 Log.Message("Success!");
-                var another = indicator.Find("IndicatorFX");
-                if (another != null)
+                var indicatorFX = size.Find("IndicatorFX");
+                if (indicatorFX != null)
                 {
                     Log.Message("Success!");
-                    var indicator2 = another.Find("Decal");
-                    if (indicator2 != null)
+                    var decal = indicatorFX.Find("Decal");
+                    if (decal != null)
                     {
                         Log.Message("Success!");
-                        GameObject.DestroyImmediate(indicator2.gameObject);
+                        GameObject.DestroyImmediate(decal.gameObject);
                     }
                 }
             }
@@ -685,18 +685,18 @@ namespace BetterMithrix.Changes
                         // again. With 10000 full health and karma below 8 the cap is 800. A 2000
                         // hit becomes 800 + 1200 x 0.25 = 1100. A 20000 hit becomes 800 + 800 +
                         // (4800 - 800) x 0.25 = 2600.
-                        float num2 = (self.fullCombinedHealth * 0.08f) / threshold;
-                        if (damage >= num2)
+                        float damageCap = (self.fullCombinedHealth * 0.08f) / threshold;
+                        if (damage >= damageCap)
                         {
-                            float num3 = damage - num2;
-                            num3 *= 0.25f;
-                            if (num3 > num2)
+                            float excessDamage = damage - damageCap;
+                            excessDamage *= 0.25f;
+                            if (excessDamage > damageCap)
                             {
-                                float num4 = num3 - num2;
-                                num4 *= 0.25f;
-                                num3 = num4 + num2;
+                                float excessOverCap = excessDamage - damageCap;
+                                excessOverCap *= 0.25f;
+                                excessDamage = excessOverCap + damageCap;
                             }
-                            damage = num2 + num3;
+                            damage = damageCap + excessDamage;
 
                         }
 
@@ -784,23 +784,23 @@ namespace BetterMithrix.Changes
                             delayedEvent.Call();
                         }
                         ReadOnlyCollection<CharacterMaster> readOnlyInstancesList = CharacterMaster.readOnlyInstancesList;
-                        float num = EntityStates.BrotherMonster.WeaponSlam.radius;
+                        float minHeightGap = EntityStates.BrotherMonster.WeaponSlam.radius;
                         // Horizontal reach is 1.3 times the blast radius, kept squared for the
                         // sqrMagnitude test. With a radius of 10 that is 13 units, stored as 169.
-                        float num2 = EntityStates.BrotherMonster.WeaponSlam.radius * 1.3f;
-                        num2 *= num2;
+                        float reachSquared = EntityStates.BrotherMonster.WeaponSlam.radius * 1.3f;
+                        reachSquared *= reachSquared;
                         Vector3 position = modelTransform.position;
-                        List<Vector3> list = new List<Vector3>();
+                        List<Vector3> firedPositions = new List<Vector3>();
                         foreach (CharacterMaster characterMaster in readOnlyInstancesList)
                         {
                             if (!(characterMaster == null) && !(characterMaster.GetBody() == null))
                             {
                                 Vector3 corePosition = characterMaster.GetBody().corePosition;
-                                float num3 = Mathf.Abs(corePosition.y - modelTransform.position.y);
+                                float heightGap = Mathf.Abs(corePosition.y - modelTransform.position.y);
                                 // Only bodies at least one blast radius above or below the hammer,
                                 // and no more than 100 units away vertically, get an extra blast.
                                 // Bodies closer in height are left to the original blast.
-                                if (num3 <= 100f && num3 >= num)
+                                if (heightGap <= 100f && heightGap >= minHeightGap)
                                 {
                                     // The blast point moves to the target's height but keeps the
                                     // hammer's horizontal position. Both the reach test and the
@@ -809,7 +809,7 @@ namespace BetterMithrix.Changes
                                     // DidWeAlreadyFireNearThisPosition records each position it
                                     // accepts. A body within reach of an earlier extra blast
                                     // shares that blast instead of getting a new one.
-                                    if ((corePosition - position).sqrMagnitude <= num2 && !DidWeAlreadyFireNearThisPosition(corePosition, num2, ref list))
+                                    if ((corePosition - position).sqrMagnitude <= reachSquared && !DidWeAlreadyFireNearThisPosition(corePosition, reachSquared, ref firedPositions))
                                     {
                                         new BlastAttack
                                         {
@@ -836,11 +836,11 @@ namespace BetterMithrix.Changes
 
                         // Phase 3 fires the burning projectile and a full ring of ExitSkyLeap
                         // waves. Other phases fire the WeaponSlam fan instead.
-                        bool flag = PhaseCounter.instance && PhaseCounter.instance.phase == 3;
+                        bool phase3 = PhaseCounter.instance && PhaseCounter.instance.phase == 3;
                         if (self.isAuthority)
                         {
 
-                            if (flag)
+                            if (phase3)
                             {
                                 FireProjectileInfo fireProjectileInfo = default;
                                 fireProjectileInfo.projectilePrefab = Projectiles.hammerFirePrefab;
@@ -852,10 +852,10 @@ namespace BetterMithrix.Changes
                                 fireProjectileInfo.damageTypeOverride = new DamageTypeCombo(DamageType.IgniteOnHit, DamageTypeExtended.Generic, DamageSource.Primary);
                                 ProjectileManager.instance.FireProjectile(fireProjectileInfo);
                             }
-                            int waveNum = flag ? EntityStates.BrotherMonster.ExitSkyLeap.waveProjectileCount : EntityStates.BrotherMonster.WeaponSlam.waveProjectileCount;
+                            int waveNum = phase3 ? EntityStates.BrotherMonster.ExitSkyLeap.waveProjectileCount : EntityStates.BrotherMonster.WeaponSlam.waveProjectileCount;
                             // In phase 3 the waves are spread evenly over 360 degrees; otherwise
                             // they share waveProjectileArc.
-                            float angleInterval = flag ? 360f / waveNum : EntityStates.BrotherMonster.WeaponSlam.waveProjectileArc / waveNum;
+                            float angleInterval = phase3 ? 360f / waveNum : EntityStates.BrotherMonster.WeaponSlam.waveProjectileArc / waveNum;
                             Vector3 forward = Vector3.ProjectOnPlane(self.characterDirection.forward, Vector3.up);
                             Vector3 position2 = self.characterBody.footPosition;
                             if (modelTransform)
@@ -987,14 +987,14 @@ namespace BetterMithrix.Changes
                     // 5 pillars per bash at karma 3 or more, else 3, spaced 18 degrees apart. With
                     // 5 the angles are (i - 2.5) x 18, giving -45, -27, -9, 9 and 27 degrees from
                     // the facing direction.
-                    int num = KarmaManager.instance.GetEffectiveKarma() >= 3 ? 5 : 3;
-                    float num2 = 360f / 20;
+                    int pillarCount = KarmaManager.instance.GetEffectiveKarma() >= 3 ? 5 : 3;
+                    float angleInterval = 360f / 20;
                     Vector3 forward = Vector3.ProjectOnPlane(self.characterDirection.forward, Vector3.up);
                     Vector3 position = position2;
                     position.y = self.characterBody.footPosition.y;
-                    for (int i = 0; i < num; i++)
+                    for (int i = 0; i < pillarCount; i++)
                     {
-                        Vector3 forward2 = Quaternion.AngleAxis(num2 * (i - num / 2f), Vector3.up) * forward;
+                        Vector3 forward2 = Quaternion.AngleAxis(angleInterval * (i - pillarCount / 2f), Vector3.up) * forward;
                         ProjectileManager.instance.FireProjectileWithoutDamageType(
                             Projectiles.flamePillarMovingPrefab,
                             position,
@@ -1025,19 +1025,19 @@ namespace BetterMithrix.Changes
             {
                 return;
             }
-            Vector3 vector = Vector3.zero;
+            Vector3 direction = Vector3.zero;
             if (self.inputBank && self.characterDirection)
             {
-                vector = self.characterDirection.forward;
+                direction = self.characterDirection.forward;
             }
 
-            vector.y = 0f;
+            direction.y = 0f;
             if (self.characterMotor)
             {
                 // The speed curve is sampled over 0 to 1 of the slide duration and scaled by 15.
                 // Vertical motion is removed, so the slide stays flat.
-                float num = EntityStates.BrotherMonster.BaseSlideState.speedCoefficientCurve.Evaluate(self.fixedAge / EntityStates.BrotherMonster.BaseSlideState.duration);
-                self.characterMotor.rootMotion += self.slideRotation * ((num * 15f) * vector * self.GetDeltaTime());
+                float speedCoefficient = EntityStates.BrotherMonster.BaseSlideState.speedCoefficientCurve.Evaluate(self.fixedAge / EntityStates.BrotherMonster.BaseSlideState.duration);
+                self.characterMotor.rootMotion += self.slideRotation * ((speedCoefficient * 15f) * direction * self.GetDeltaTime());
             }
             if (self.fixedAge >= EntityStates.BrotherMonster.BaseSlideState.duration)
             {
@@ -1062,8 +1062,8 @@ namespace BetterMithrix.Changes
                     {
                         aimRay.origin = modelTransform.position;
                     }
-                    float num = 0;
-                    float num2 = 0;
+                    float bonusYaw = 0;
+                    float bonusPitch = 0;
                     // Three shards per cast, with bonus spread pairs of (-5, -20), (25, 0) and
                     // (-5, 20). The loop order only decides which fires first.
                     for (int i = 3; i > 0; i--)
@@ -1071,21 +1071,21 @@ namespace BetterMithrix.Changes
                         switch (i)
                         {
                             case 1:
-                                num = -5f;
-                                num2 = 20f;
+                                bonusYaw = -5f;
+                                bonusPitch = 20f;
                                 break;
                             case 2:
-                                num = 25f;
-                                num2 = 0f;
+                                bonusYaw = 25f;
+                                bonusPitch = 0f;
                                 break;
                             case 3:
-                                num = -5f;
-                                num2 = -20f;
+                                bonusYaw = -5f;
+                                bonusPitch = -20f;
                                 break;
                             default:
                                 break;
                         }
-                        Vector3 direction = Util.ApplySpread(aimRay.direction, 0f, 0f, 1f, 1f, num, num2);
+                        Vector3 direction = Util.ApplySpread(aimRay.direction, 0f, 0f, 1f, 1f, bonusYaw, bonusPitch);
                         // Damage and ownership go to the body responsible for damage, which may
                         // not be the casting body.
                         CharacterBody characterBody = BrotherKarmaUtils.GetBodyResponsibleForDamage(self.characterBody);
@@ -1144,12 +1144,12 @@ namespace BetterMithrix.Changes
                     // A phase 3 spawn fires a full ring of leap waves. Then come 12 moving pillars
                     // 30 degrees apart at a random rotation of 0 to 30 degrees. At karma 6 or
                     // more, a left and a right crawler follow each pillar direction.
-                    float num = 360f / EntityStates.BrotherMonster.ExitSkyLeap.waveProjectileCount;
+                    float waveAngleInterval = 360f / EntityStates.BrotherMonster.ExitSkyLeap.waveProjectileCount;
                     Vector3 forward = Vector3.ProjectOnPlane(self.inputBank.aimDirection, Vector3.up);
                     Vector3 position2 = self.characterBody.footPosition;
                     for (int i = 0; i < EntityStates.BrotherMonster.ExitSkyLeap.waveProjectileCount; i++)
                     {
-                        Vector3 forward2 = Quaternion.AngleAxis(num * i, Vector3.up) * forward;
+                        Vector3 forward2 = Quaternion.AngleAxis(waveAngleInterval * i, Vector3.up) * forward;
                         if (self.isAuthority)
                         {
                             CharacterBody skyleapBody = BrotherKarmaUtils.GetBodyResponsibleForDamage(self.characterBody);
@@ -1252,10 +1252,10 @@ namespace BetterMithrix.Changes
             {
                 self.characterBody.AddTimedBuff(RoR2Content.Buffs.ArmorBoost, EntityStates.BrotherMonster.ExitSkyLeap.baseDuration);
             }
-            AimAnimator component = self.GetAimAnimator();
-            if (component)
+            AimAnimator aimAnimator = self.GetAimAnimator();
+            if (aimAnimator)
             {
-                component.enabled = true;
+                aimAnimator.enabled = true;
             }
             if (self.isAuthority)
             {
@@ -1309,13 +1309,13 @@ namespace BetterMithrix.Changes
             // hold. The 12 pillars sit 30 degrees apart, rotated by a random 0 to 30 degrees.
             if (phase3 || KarmaManager.instance.GetEffectiveKarma() >= 6)
             {
-                float num = 30f;
+                float angleInterval = 30f;
                 Vector3 direction = Vector3.ProjectOnPlane(self.inputBank.aimDirection, Vector3.up);
                 Vector3 position2 = self.characterBody.footPosition;
-                float randomOffset = UnityEngine.Random.Range(0f, num);
+                float randomOffset = UnityEngine.Random.Range(0f, angleInterval);
                 for (int i = 0; i < 12; i++)
                 {
-                    Vector3 forward2 = Quaternion.AngleAxis(num * i + randomOffset, Vector3.up) * direction;
+                    Vector3 forward2 = Quaternion.AngleAxis(angleInterval * i + randomOffset, Vector3.up) * direction;
                     ProjectileManager.instance.FireProjectileWithoutDamageType(
                     Projectiles.flamePillarMovingPrefab,
                     position2,
@@ -1333,7 +1333,7 @@ namespace BetterMithrix.Changes
                     {
                         for (int i = 0; i < 12; i++)
                         {
-                            Vector3 forward2 = Quaternion.AngleAxis(num * i + randomOffset, Vector3.up) * direction;
+                            Vector3 forward2 = Quaternion.AngleAxis(angleInterval * i + randomOffset, Vector3.up) * direction;
 
                             if (self.isAuthority)
                             {
@@ -1383,7 +1383,7 @@ namespace BetterMithrix.Changes
             // Bombs add crawler pairs only in phase 3 at karma 6 or more.
             if (phase3 && KarmaManager.instance.GetEffectiveKarma() >= 6)
             {
-                float num = 30f;
+                float angleInterval = 30f;
                 Vector3 direction = Vector3.ProjectOnPlane(self.transform.forward, Vector3.up);
                 Vector3 position2 = self.outer.transform.position;
                 Vector3 position = self.outer.transform.position;
@@ -1397,10 +1397,10 @@ namespace BetterMithrix.Changes
                     position2 = raycastHit.point;
                 }
 
-                float randomOffset = UnityEngine.Random.Range(0f, num);
+                float randomOffset = UnityEngine.Random.Range(0f, angleInterval);
                 for (int i = 0; i < 12; i++)
                 {
-                    Vector3 forward2 = Quaternion.AngleAxis(num * i + randomOffset, Vector3.up) * direction;
+                    Vector3 forward2 = Quaternion.AngleAxis(angleInterval * i + randomOffset, Vector3.up) * direction;
                     
 
                     {
@@ -1531,10 +1531,10 @@ namespace BetterMithrix.Changes
             }
             if (self.modelTransform)
             {
-                AimAnimator component = self.modelTransform.GetComponent<AimAnimator>();
-                if (component)
+                AimAnimator aimAnimator = self.modelTransform.GetComponent<AimAnimator>();
+                if (aimAnimator)
                 {
-                    component.enabled = true;
+                    aimAnimator.enabled = true;
                 }
             }
             if (hasfireWaveBuff && NetworkServer.active)
@@ -1547,17 +1547,17 @@ namespace BetterMithrix.Changes
                 self.characterBody.AddTimedBuff(RoR2Content.Buffs.ArmorBoost, 3f);
 
             }
-            Transform transform = self.FindModelChild("MuzzleRight");
-            if (transform && EntityStates.BrotherMonster.FistSlam.chargeEffectPrefab)
+            Transform muzzleTransform = self.FindModelChild("MuzzleRight");
+            if (muzzleTransform && EntityStates.BrotherMonster.FistSlam.chargeEffectPrefab)
             {
-                self.chargeInstance = UnityEngine.Object.Instantiate<GameObject>(EntityStates.BrotherMonster.FistSlam.chargeEffectPrefab, transform.position, transform.rotation);
-                self.chargeInstance.transform.parent = transform;
-                ScaleParticleSystemDuration component2 = self.chargeInstance.GetComponent<ScaleParticleSystemDuration>();
-                if (component2)
+                self.chargeInstance = UnityEngine.Object.Instantiate<GameObject>(EntityStates.BrotherMonster.FistSlam.chargeEffectPrefab, muzzleTransform.position, muzzleTransform.rotation);
+                self.chargeInstance.transform.parent = muzzleTransform;
+                ScaleParticleSystemDuration scaleParticleSystemDuration = self.chargeInstance.GetComponent<ScaleParticleSystemDuration>();
+                if (scaleParticleSystemDuration)
                 {
                     // The charge effect is timed to the slam: 2 / 2.8 is about 0.71 s normally,
                     // and 5 / 2.8 about 1.79 s with the buff.
-                    component2.newDuration = self.duration / 2.8f;
+                    scaleParticleSystemDuration.newDuration = self.duration / 2.8f;
                 }
             }
         }
@@ -1579,13 +1579,13 @@ namespace BetterMithrix.Changes
                     // the fire ring version.
                     self.characterBody.RemoveBuff(BuffDefs.FireWaveBuff);
                     self.characterBody.StartCoroutine(FirePillarWaves(self));
-                    int num2 = 12;
-                    float num3 = 360f / num2;
+                    int crystalCount = 12;
+                    float angleInterval = 360f / crystalCount;
                     Vector3 forward2 = Vector3.ProjectOnPlane(self.inputBank.aimDirection, Vector3.up);
                     Vector3 position2 = self.characterBody.footPosition;
-                    for (int j = 0; j < num2; j++)
+                    for (int j = 0; j < crystalCount; j++)
                     {
-                        Vector3 forward3 = Quaternion.AngleAxis(num3 * j, Vector3.up) * forward2;
+                        Vector3 forward3 = Quaternion.AngleAxis(angleInterval * j, Vector3.up) * forward2;
                         // 12 crystals are placed 20 units out from the feet, 30 degrees apart,
                         // facing outward.
                         ProjectileManager.instance.FireProjectileWithoutDamageType(
@@ -1671,13 +1671,13 @@ namespace BetterMithrix.Changes
 
         private void FireFistWavesAuthority(EntityStates.BrotherMonster.FistSlam self)
         {
-            int num = 10;
-            float num2 = 360f / num;
+            int waveCount = EntityStates.BrotherMonster.FistSlam.waveProjectileCount;
+            float angleInterval = 360f / waveCount;
             Vector3 forward = Vector3.ProjectOnPlane(self.inputBank.aimDirection, Vector3.up);
             Vector3 position2 = self.characterBody.footPosition;
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < waveCount; i++)
             {
-                Vector3 forward2 = Quaternion.AngleAxis(num2 * i, Vector3.up) * forward;
+                Vector3 forward2 = Quaternion.AngleAxis(angleInterval * i, Vector3.up) * forward;
                 ProjectileManager.instance.FireProjectileWithoutDamageType(EntityStates.BrotherMonster.FistSlam.waveProjectilePrefab, position2, Util.QuaternionSafeLookRotation(forward2), self.gameObject, self.characterBody.damage * EntityStates.BrotherMonster.FistSlam.waveProjectileDamageCoefficient, EntityStates.BrotherMonster.FistSlam.waveProjectileForce, Util.CheckRoll(self.characterBody.crit, self.characterBody.master));
             }
         }
@@ -1689,12 +1689,12 @@ namespace BetterMithrix.Changes
             // indices 2, 5, 8 and 11; with 1, indices 1, 4, 7 and 10; with 2, indices 0, 3, 6 and
             // 9.
             if (waveCounter >= 3) waveCounter = 0;
-            int num = 12;
-            float num2 = 360f / num;
+            int waveCount = 12;
+            float angleInterval = 360f / waveCount;
             Vector3 forward = Vector3.ProjectOnPlane(self.inputBank.aimDirection, Vector3.up);
             Vector3 position2 = self.characterBody.footPosition;
             int counter = waveCounter;
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < waveCount; i++)
             {
                 counter++;
                 GameObject prefab = EntityStates.BrotherMonster.FistSlam.waveProjectilePrefab;
@@ -1704,7 +1704,7 @@ namespace BetterMithrix.Changes
                     prefab = Projectiles.fistCrystalWavePrefab;
                 }
 
-                Vector3 forward2 = Quaternion.AngleAxis(num2 * i, Vector3.up) * forward;
+                Vector3 forward2 = Quaternion.AngleAxis(angleInterval * i, Vector3.up) * forward;
                 ProjectileManager.instance.FireProjectileWithoutDamageType(prefab, position2, Util.QuaternionSafeLookRotation(forward2), self.gameObject, self.characterBody.damage * EntityStates.BrotherMonster.FistSlam.waveProjectileDamageCoefficient, EntityStates.BrotherMonster.FistSlam.waveProjectileForce, Util.CheckRoll(self.characterBody.crit, self.characterBody.master));
             }
             // Advances after each slam. OnPhase4Enter resets it to 0.
@@ -1715,18 +1715,18 @@ namespace BetterMithrix.Changes
         {
 
             // Uses the ExitSkyLeap wave prefab and count at 2.5 times body damage.
-            int num = EntityStates.BrotherMonster.ExitSkyLeap.waveProjectileCount;
+            int waveCount = EntityStates.BrotherMonster.ExitSkyLeap.waveProjectileCount;
             Transform modelTransform = self.FindModelChild(EntityStates.BrotherMonster.FistSlam.muzzleString);
-            float num2 = 360f / num;
+            float angleInterval = 360f / waveCount;
             Vector3 forward = Vector3.ProjectOnPlane(self.characterDirection.forward, Vector3.up);
             Vector3 position2 = self.characterBody.footPosition;
             if (modelTransform)
             {
                 position2 = modelTransform.position;
             }
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < waveCount; i++)
             {
-                Vector3 forward2 = Quaternion.AngleAxis(num2 * i, Vector3.up) * forward;
+                Vector3 forward2 = Quaternion.AngleAxis(angleInterval * i, Vector3.up) * forward;
                 ProjectileManager.instance.FireProjectile(
                     EntityStates.BrotherMonster.ExitSkyLeap.waveProjectilePrefab,
                     position2,
@@ -1772,17 +1772,17 @@ namespace BetterMithrix.Changes
             yield break;
         }
 
-        public void FirePillarRingAuthority(EntityStates.BrotherMonster.FistSlam self, int waveCount, float randomOffset)
+        public void FirePillarRingAuthority(EntityStates.BrotherMonster.FistSlam self, int ringIndex, float randomOffset)
         {
             if (self.isAuthority)
             {
                 float angleInterval = 360f / pillarRingCount;
                 Vector3 forward = Vector3.ProjectOnPlane(self.inputBank.aimDirection, Vector3.up);
                 Vector3 position2 = self.characterBody.footPosition;
-                float num3 = randomOffset + waveCount * (angleInterval / 2);
+                float angleOffset = randomOffset + ringIndex * (angleInterval / 2);
                 for (int j = 0; j < pillarRingCount; j++)
                 {
-                    Vector3 forward3 = Quaternion.AngleAxis(angleInterval * j + num3, Vector3.up) * forward;
+                    Vector3 forward3 = Quaternion.AngleAxis(angleInterval * j + angleOffset, Vector3.up) * forward;
                     ProjectileManager.instance.FireProjectileWithoutDamageType(
                         Projectiles.flamePillarMovingPrefab,
                         position2,
@@ -1813,10 +1813,10 @@ namespace BetterMithrix.Changes
                 Util.PlaySound(self.warningSound, self.outer.gameObject);
             }
             self.muzzleTransform = self.characterBody.coreTransform;
-            ChildLocator component = self.GetModelChildLocator();
-            if (component)
+            ChildLocator childLocator = self.GetModelChildLocator();
+            if (childLocator)
             {
-                self.muzzleTransform = component.FindChild(EntityStates.BrotherMonster.Weapon.LunarExploderMortarStorm.projectileMuzzle);
+                self.muzzleTransform = childLocator.FindChild(EntityStates.BrotherMonster.Weapon.LunarExploderMortarStorm.projectileMuzzle);
             }
 
             foreach (PlayerCharacterMasterController instance in PlayerCharacterMasterController.instances)
@@ -2210,12 +2210,12 @@ namespace BetterMithrix.Changes
                         // attacker's damage: landing at 5 s deals 12x, at 6 s 20x.
                         if (stopwatch >= 4f && attackerBody != null && body.healthComponent && body.healthComponent.alive)
                         {
-                            float num5 = stopwatch - 4f;
-                            num5 *= 8f;
-                            Log.Message(num5);
+                            float extraDamageCoefficient = stopwatch - 4f;
+                            extraDamageCoefficient *= 8f;
+                            Log.Message(extraDamageCoefficient);
                             DamageInfo damageInfo = new DamageInfo
                             {
-                                damage = (4f + (num5)) * attackerBody.damage,
+                                damage = (4f + (extraDamageCoefficient)) * attackerBody.damage,
                                 position = body.transform.position,
                                 attacker = attackerBody.gameObject,
                                 crit = false,
@@ -2359,28 +2359,28 @@ namespace BetterMithrix.Changes
                 }
                 // Distortion grows with the missing health fraction and drops to 0 on death,
                 // because totalStrength becomes 0 then.
-                float num = totalStrength * screenDamage.DistortionScale * Mathf.Pow(1f - healthPercentage, screenDamage.DistortionPower);
+                float strength = totalStrength * screenDamage.DistortionScale * Mathf.Pow(1f - healthPercentage, screenDamage.DistortionPower);
                 if (screenDamage.useDebugValues)
                 {
-                    num = screenDamage.debugDistortionValue;
+                    strength = screenDamage.debugDistortionValue;
                 }
-                _screenDamageData.distortionStrength = num;
-                num = 0.8f;
+                _screenDamageData.distortionStrength = strength;
+                strength = 0.8f;
                 if (screenDamage.useDebugValues)
                 {
-                    num = screenDamage.debugDesatValue;
+                    strength = screenDamage.debugDesatValue;
                 }
-                _screenDamageData.desaturationStrength = num;
-                num = deathWeight;
+                _screenDamageData.desaturationStrength = strength;
+                strength = deathWeight;
                 // Tint starts at 0.5 and rises with missing health and recent hits. At zero health
                 // the 0.2 base term alone lifts it to at least 0.7 before the cap.
-                num += (totalStrength * screenDamage.TintScale + tintBase) * (Mathf.Pow(1f - healthPercentage, screenDamage.TintPower) + hitTint);
-                num = Mathf.Min(num, 0.8f);
+                strength += (totalStrength * screenDamage.TintScale + tintBase) * (Mathf.Pow(1f - healthPercentage, screenDamage.TintPower) + hitTint);
+                strength = Mathf.Min(strength, 0.8f);
                 if (screenDamage.useDebugValues)
                 {
-                    num = screenDamage.debugTintValue;
+                    strength = screenDamage.debugTintValue;
                 }
-                _screenDamageData.tintStrength = num;
+                _screenDamageData.tintStrength = strength;
                 ScreenDamagePPRenderer.ExtendTemporaryProps();
             }
 
@@ -2396,8 +2396,8 @@ namespace BetterMithrix.Changes
         /// </summary>
         private void OnPhase2Enter(Action<Phase2> orig, Phase2 self)
         {
-            ChildLocator component = self.GetComponent<ChildLocator>();
-            ScriptedCombatEncounter encounterController = component.FindChild(self.phaseControllerChildString).gameObject.GetComponent<ScriptedCombatEncounter>();
+            ChildLocator childLocator = self.GetComponent<ChildLocator>();
+            ScriptedCombatEncounter encounterController = childLocator.FindChild(self.phaseControllerChildString).gameObject.GetComponent<ScriptedCombatEncounter>();
             
             GameObject golemSpawn = UnityEngine.Object.Instantiate<GameObject>(spawnPosPrefab, new Vector3(-88.5f, 491.9f, .8f), Quaternion.identity);
             ScriptedCombatEncounter.SpawnInfo golemInfo = new ScriptedCombatEncounter.SpawnInfo
@@ -2441,8 +2441,8 @@ namespace BetterMithrix.Changes
 
         private void OnPhase2Exit(Action<Phase2> orig, Phase2 self)
         {
-            ChildLocator component = self.GetComponent<ChildLocator>();
-            ScriptedCombatEncounter encounterController = component.FindChild(self.phaseControllerChildString).gameObject.GetComponent<ScriptedCombatEncounter>();
+            ChildLocator childLocator = self.GetComponent<ChildLocator>();
+            ScriptedCombatEncounter encounterController = childLocator.FindChild(self.phaseControllerChildString).gameObject.GetComponent<ScriptedCombatEncounter>();
             encounterController.combatSquad.onMemberAddedServer -= OnPhase2MemberAdded;
             orig(self);
 
@@ -2571,17 +2571,17 @@ namespace BetterMithrix.Changes
             orig(self);
             if (fogDamageController != null)
             {
-                bool flag = false;
+                bool anyBodyInFog = false;
                 List<KeyValuePair<CharacterBody, int>> list = new List<KeyValuePair<CharacterBody, int>>();
                 foreach (KeyValuePair<CharacterBody, int> keyValuePair in fogDamageController.characterBodyToStacks)
                 {
                     CharacterBody key = keyValuePair.Key;
                     if (key && key.transform && key.healthComponent)
                     {
-                        flag = true;
+                        anyBodyInFog = true;
                     }
                 }
-                if (flag)
+                if (anyBodyInFog)
                 {
                     
                     p4Stopwatch += self.GetDeltaTime();

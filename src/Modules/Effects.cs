@@ -478,29 +478,29 @@ namespace BetterMithrix.Modules
         /// Multiplies sizes by widthMult. For example, 1.25 turns a start size of 2 into 2.5 and a
         /// light range of 8 into 10.
         /// </summary>
-        public static void Resize(this GameObject thingToColor, float widthMult)
+        public static void Resize(this GameObject thingToResize, float widthMult)
         {
-            foreach (var particle in thingToColor.GetComponentsInChildren<ParticleSystem>())
+            foreach (var particle in thingToResize.GetComponentsInChildren<ParticleSystem>())
             {
                 var main = particle.main;
                 // Only the constant part of the start size is read, so a curve or random start
                 // size becomes one fixed value.
                 main.startSize = new ParticleSystem.MinMaxCurve(main.startSize.constant * widthMult);
             }
-            foreach (var light in thingToColor.GetComponentsInChildren<Light>())
+            foreach (var light in thingToResize.GetComponentsInChildren<Light>())
             {
                 light.range *= widthMult;
             }
-            foreach (var particleRenderer in thingToColor.GetComponentsInChildren<ParticleSystemRenderer>())
+            foreach (var particleRenderer in thingToResize.GetComponentsInChildren<ParticleSystemRenderer>())
             {
                 particleRenderer.maxParticleSize *= widthMult;
                 particleRenderer.minParticleSize *= widthMult;
             }
-            foreach (var line in thingToColor.GetComponentsInChildren<LineRenderer>())
+            foreach (var line in thingToResize.GetComponentsInChildren<LineRenderer>())
             {
                 line.widthMultiplier *= widthMult;
             }
-            foreach (var trail in thingToColor.GetComponentsInChildren<TrailRenderer>())
+            foreach (var trail in thingToResize.GetComponentsInChildren<TrailRenderer>())
             {
                 trail.endWidth *= widthMult;
                 trail.startWidth *= widthMult;

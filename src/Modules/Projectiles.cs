@@ -140,16 +140,16 @@ namespace BetterMithrix.Modules
 		private static void SetupFlamePillarMoving()
         {
 			var flamePillarMoving = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>("RoR2/DLC2/FalseSonBoss/FalseSonFissurePillar.prefab").WaitForCompletion(), "BraleriaMithrixFlamePillarMoving", true);
-			ProjectileController czlpc = flamePillarMoving.GetComponent<ProjectileController>();
+			ProjectileController pillarController = flamePillarMoving.GetComponent<ProjectileController>();
 			// Swaps the visual for the game's fire-pillar ghost.
-			czlpc.ghostPrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Brother/BrotherFirePillarGhost.prefab").WaitForCompletion();
-			czlpc.ghostPrefabAddress = null;
-			ProjectileDotZone czlp = flamePillarMoving.GetComponent<ProjectileDotZone>();
-			czlp.damageCoefficient = 1f;
-			czlp.fireFrequency = 20f;
+			pillarController.ghostPrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Brother/BrotherFirePillarGhost.prefab").WaitForCompletion();
+			pillarController.ghostPrefabAddress = null;
+			ProjectileDotZone pillarZone = flamePillarMoving.GetComponent<ProjectileDotZone>();
+			pillarZone.damageCoefficient = 1f;
+			pillarZone.fireFrequency = 20f;
 			// Resetting three times a second lets a target be hit about every 0.33 s.
-			czlp.resetFrequency = 3f;
-			czlp.overlapProcCoefficient = 0.5f;
+			pillarZone.resetFrequency = 3f;
+			pillarZone.overlapProcCoefficient = 0.5f;
 			flamePillarMovingPrefab = flamePillarMoving;
 		}
 		private static void SetupHammerFire()
@@ -157,14 +157,14 @@ namespace BetterMithrix.Modules
 			var hammerFirePool = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>(GameAssetPathsBetter.RoR2_Base_LunarExploder.LunarExploderProjectileDotZone_prefab).WaitForCompletion(), "BraleriaMithrixHammerFirePool", true);
 			// Scales every axis by 1.25, e.g. a scale of 2 becomes 2.5.
 			hammerFirePool.transform.localScale *= 1.25f;
-			ProjectileDotZone hfpdz = hammerFirePool.GetComponent<ProjectileDotZone>();
-			hfpdz.damageCoefficient = 1f;
+			ProjectileDotZone poolZone = hammerFirePool.GetComponent<ProjectileDotZone>();
+			poolZone.damageCoefficient = 1f;
 			// Ten checks a second with resets twice a second, so a target is hit about every 0.5
 			// s. The pool lasts 60 s.
-			hfpdz.fireFrequency = 10f;
-			hfpdz.resetFrequency = 2f;
-			hfpdz.overlapProcCoefficient = 0.5f;
-			hfpdz.lifetime = 60;
+			poolZone.fireFrequency = 10f;
+			poolZone.resetFrequency = 2f;
+			poolZone.overlapProcCoefficient = 0.5f;
+			poolZone.lifetime = 60;
 			hammerFirePrefab = hammerFirePool;
 		}
 		private static void SetupHurtSpike()
