@@ -38,7 +38,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J2_PackHoldsPluginEffectsBuffsAndProjectiles()
+        public void PackHoldsPluginEffectsBuffsAndProjectiles()
         {
             Game.Start();
             Assert.Equal(BetterMithrixPlugin.Guid, Game.pack.identifier);
@@ -49,7 +49,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J3_OnLoadTunesSkillDefsAndStateStatics()
+        public void OnLoadTunesSkillDefsAndStateStatics()
         {
             Game.Start();
             void Skill(string a, float recharge, int stock = 1)
@@ -65,7 +65,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J4_BossPatternBodiesAndAIAreTuned()
+        public void BossPatternBodiesAndAIAreTuned()
         {
             Game.Start();
             var data = Load<BrotherUltPattern>(P.Ult_default_asset).projectileData;
@@ -88,7 +88,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J5_ModifyProjectilesTunesStockProjectiles()
+        public void ModifyProjectilesTunesStockProjectiles()
         {
             Game.Start();
             Assert.Equal(float.PositiveInfinity, Go(P.BrotherFirePillar_prefab).GetComponent<ProjectileDotZone>().lifetime);
@@ -121,7 +121,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J6_RegisterProjectilesBuildsSevenPrefabs()
+        public void RegisterProjectilesBuildsSevenPrefabs()
         {
             Game.Start();
             var flame = Projectiles.flamePillarMovingPrefab;
@@ -158,7 +158,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J7_RegisterEffectsMakesTenEffectsAndSkipsMissingAddress()
+        public void RegisterEffectsMakesTenEffectsAndSkipsMissingAddress()
         {
             Game.Start();
             Assert.All(AllEffects, e =>

@@ -30,7 +30,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J14_BrotherDamageIsCappedByKarmaAndHurtForm()
+        public void BrotherDamageIsCappedByKarmaAndHurtForm()
         {
             for (int k = 1; k <= 7; k++)
             {
@@ -61,7 +61,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J14_AdaptiveArmorCapIsRaisedForTheBrother()
+        public void AdaptiveArmorCapIsRaisedForTheBrother()
         {
             Assert.Equal(600f, ArmorCap(1, () => StandInHost.SpawnBrother()), 2);
             Assert.Equal(500f, ArmorCap(0, () => StandInHost.SpawnBrother()), 2);
@@ -69,7 +69,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J15_BrotherStatsArePatched()
+        public void BrotherStatsArePatched()
         {
             Game.Start(6);
             var b = StandInHost.SpawnBrother();
@@ -87,7 +87,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J16_HurtFormDealsMoreDamageWhenLowAtKarma8()
+        public void HurtFormDealsMoreDamageWhenLowAtKarma8()
         {
             Game.Start(8);
             var hurt = StandInHost.SpawnBrother(true);
@@ -112,14 +112,14 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J17_GolemRechargeScalesWithAttackSpeedStacks()
+        public void GolemRechargeScalesWithAttackSpeedStacks()
         {
             Assert.Equal(0.2f * 5 * 0.1f, Recharge(true), 4);
             Assert.Equal(0.2f, Recharge(false), 4);
         }
 
         [Fact]
-        public void J18_BrotherIsNeverFrozenOnTheServer()
+        public void BrotherIsNeverFrozenOnTheServer()
         {
             Game.Start(8);
             var brother = StandInHost.SpawnBrother().GetComponent<SetStateOnHurt>();
@@ -135,7 +135,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J19_SuperArmorDoesNothing()
+        public void SuperArmorDoesNothing()
         {
             Game.Start(8);
             var brother = StandInHost.SpawnBrother();
@@ -146,7 +146,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J20_GravityDebuffGivesFallDamageImmunity()
+        public void GravityDebuffGivesFallDamageImmunity()
         {
             Game.Start();
             var player = StandInHost.AddPlayer(Vector3.zero, false);

@@ -21,7 +21,7 @@ namespace BetterMithrix.Tests
         private static CharacterMaster Spawn(string address) => StandInHost.SpawnCharacter(address, Vector3.zero).master;
 
         [Fact]
-        public void J8_Phase2SpawnsGolemAndWispsWithKarmaItemsKillsExtrasAndUnsubscribesOnExit()
+        public void Phase2SpawnsGolemAndWispsWithKarmaItemsKillsExtrasAndUnsubscribesOnExit()
         {
             var golemItems = new[] { RoR2Content.Items.BoostHp, DLC1Content.Items.MissileVoid, RoR2Content.Items.BoostAttackSpeed,
                 RoR2Content.Items.BoostDamage, DLC4Content.Items.BoostCharacterScale, RoR2Content.Items.AdaptiveArmor };
@@ -65,7 +65,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J9_Phase3OnSpawnedServerDoesNothing()
+        public void Phase3OnSpawnedServerDoesNothing()
         {
             Game.Start(0, 3);
             Phase3 phase = StandInHost.EnterPhase<Phase3>(StandInHost.CreateEncounter());
@@ -74,7 +74,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J10_BrotherAddedAtKarma8GetsMaxKarmaSubtitle()
+        public void BrotherAddedAtKarma8GetsMaxKarmaSubtitle()
         {
             foreach (int karma in new[] { 7, 8 })
             {
@@ -89,7 +89,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J11_Phase4ResetsWavesMakesZonesOnceAndSinksPillars()
+        public void Phase4ResetsWavesMakesZonesOnceAndSinksPillars()
         {
             Game.Start(0, 4);
             Main.waveCounter = 2;
@@ -121,7 +121,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J12_FogTicksOutsideZoneRampsMultiplierAndEndsAtBossDeath()
+        public void FogTicksOutsideZoneRampsMultiplierAndEndsAtBossDeath()
         {
             Game.Start(0, 4);
             GameObject enc = StandInHost.CreateEncounter();
@@ -150,7 +150,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J13_FogDebuffSlowsWeakensShowsVisualsAndScreenFilter()
+        public void FogDebuffSlowsWeakensShowsVisualsAndScreenFilter()
         {
             Game.Start();
             CharacterBody p = StandInHost.AddPlayer(Vector3.zero);
@@ -174,7 +174,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J13_ScreenCrippleFogCapsTintFixesDesaturationAndDropsDistortionAtDeath()
+        public void ScreenCrippleFogCapsTintFixesDesaturationAndDropsDistortionAtDeath()
         {
             Game.Start();
             HealthComponent h = StandInHost.AddPlayer(Vector3.zero).healthComponent;

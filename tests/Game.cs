@@ -23,7 +23,7 @@ namespace BetterMithrix.Tests
 
         static Game()
         {
-            // A second bundle material whose shader address loads nothing (J1).
+            // A second bundle material whose shader address loads nothing.
             string bundle = Path.Combine(AppContext.BaseDirectory, Modules.Assets.bundleName);
             if (!File.ReadAllText(bundle).Contains(MissingShader))
                 File.AppendAllText(bundle, $"material matMissingShader {MissingShader} 2500\n");

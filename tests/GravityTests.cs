@@ -27,7 +27,7 @@ namespace BetterMithrix.Tests
         static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.02f) => Assert.True(Vector3.Distance(expected, actual) < tolerance, $"{expected} vs {actual}");
 
         [Fact]
-        public void J35_OrbTravelsThenDebuffsAirborneOrCleansesGrounded()
+        public void OrbTravelsThenDebuffsAirborneOrCleansesGrounded()
         {
             Game.Start();
             var brother = StandInHost.SpawnBrother();
@@ -51,7 +51,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J35_DebuffLandingEarlyIsHarmlessLateHurtsNoMotorLosesIt()
+        public void DebuffLandingEarlyIsHarmlessLateHurtsNoMotorLosesIt()
         {
             Game.Start();
             var brother = StandInHost.SpawnBrother();
@@ -86,7 +86,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J36_ShockwaveSlidesAlongFloorUntilLifetimeOrGap()
+        public void ShockwaveSlidesAlongFloorUntilLifetimeOrGap()
         {
             Game.Start();
             var wave = Addressables.LoadAssetAsync<GameObject>(Paths.RoR2_Base_Brother.BrotherSunderWave_prefab).WaitForCompletion();
@@ -106,7 +106,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J37_CrawlersSpiralOutFromSpawnFacing()
+        public void CrawlersSpiralOutFromSpawnFacing()
         {
             Game.Start();
             Physics.floorHeight = 1.5f;

@@ -21,7 +21,7 @@ namespace BetterMithrix.Tests
         static int Crawlers => Game.Fired(Projectiles.shockwaveCrawlerLeft) + Game.Fired(Projectiles.shockwaveCrawlerRight);
 
         [Fact]
-        public void J25_SkySpawnFillsConstructsAndPhase3Ring()
+        public void SkySpawnFillsConstructsAndPhase3Ring()
         {
             Game.Start(5, 3);
             var b = StandInHost.SpawnBrother();
@@ -58,7 +58,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J26_LeapExitAtKarma4InPhase3()
+        public void LeapExitAtKarma4InPhase3()
         {
             Game.Start(4, 3);
             var b = StandInHost.SpawnBrother();
@@ -88,7 +88,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J26_LeapExitBelowKarma4PhantomAndRingExtras()
+        public void LeapExitBelowKarma4PhantomAndRingExtras()
         {
             Game.Start(3, 1);
             var b = StandInHost.SpawnBrother();
@@ -122,7 +122,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J27_LeapBombCrawlersFromGroundOrFromBomb()
+        public void LeapBombCrawlersFromGroundOrFromBomb()
         {
             Game.Start(6, 3);
             var b = StandInHost.SpawnBrother();
@@ -145,7 +145,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J28_LeapGravityOrbsForAirbornePlayers()
+        public void LeapGravityOrbsForAirbornePlayers()
         {
             int k = EnterSkyLeap.requiredKarmaForGravZone;
             Game.Start(k - 1);
@@ -168,7 +168,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J29_UltWavePatternsAndSpires()
+        public void UltWavePatternsAndSpires()
         {
             Game.Start(7);
             var b = StandInHost.SpawnBrother();
@@ -196,7 +196,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J31_FistSlamWithFireWaveBuff()
+        public void FistSlamWithFireWaveBuff()
         {
             Game.Start();
             var b = StandInHost.SpawnBrother(true);
@@ -236,7 +236,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J31_FistSlamWithoutBuffAndCrystalWavesShifting()
+        public void FistSlamWithoutBuffAndCrystalWavesShifting()
         {
             Game.Start();
             var b = StandInHost.SpawnBrother(true);

@@ -10,7 +10,7 @@ namespace BetterMithrix.Tests
     public class LoadTests
     {
         [Fact]
-        public void J1_LoadInstallsEveryHookAndSwapsBundleShaders()
+        public void LoadInstallsEveryHookAndSwapsBundleShaders()
         {
             Game.Start();
             Assert.DoesNotContain("failed", Game.loadLog.ToLowerInvariant());

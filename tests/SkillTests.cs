@@ -24,7 +24,7 @@ namespace BetterMithrix.Tests
         static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"{expected.x},{expected.y},{expected.z} vs {actual.x},{actual.y},{actual.z}");
 
         [Fact]
-        public void J21_HammerSlamBlastsBodiesAboveAndFiresRingOrFan()
+        public void HammerSlamBlastsBodiesAboveAndFiresRingOrFan()
         {
             GameObject wave = WeaponSlam.waveProjectilePrefab;
             foreach (int phase in new[] { 1, 3 })
@@ -54,7 +54,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J21_NearPositionRuleSharesWithinRangeOnly()
+        public void NearPositionRuleSharesWithinRangeOnly()
         {
             MethodInfo rule = typeof(Main).GetMethod("DidWeAlreadyFireNearThisPosition", BindingFlags.Static | BindingFlags.NonPublic);
             var list = new List<Vector3>();
@@ -67,7 +67,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J22_SprintBashOrbsPlayersOnceAndFiresPillarsByKarma()
+        public void SprintBashOrbsPlayersOnceAndFiresPillarsByKarma()
         {
             foreach (int karma in new[] { 0, 3 })
             {
@@ -88,7 +88,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J23_DashMovesAuthorityFlatAlongFacingAndEndsAtDuration()
+        public void DashMovesAuthorityFlatAlongFacingAndEndsAtDuration()
         {
             Game.Start();
             CharacterBody brother = StandInHost.SpawnBrother();
@@ -114,7 +114,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J24_LunarShardsFireHurtSpikesAndScaleDuration()
+        public void LunarShardsFireHurtSpikesAndScaleDuration()
         {
             Game.Start();
             CharacterBody owner = StandInHost.SpawnBrother(true);
@@ -139,7 +139,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J30_StaggerGivesFourSecondsOfArmorBoostOnServer()
+        public void StaggerGivesFourSecondsOfArmorBoostOnServer()
         {
             Game.Start();
             CharacterBody brother = StandInHost.SpawnBrother();
@@ -155,7 +155,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J32_WispAttackGivesFireWaveBuffAndEndsAtOnce()
+        public void WispAttackGivesFireWaveBuffAndEndsAtOnce()
         {
             Game.Start();
             CharacterBody brother = StandInHost.SpawnBrother(true);
@@ -168,7 +168,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J33_MortarStormOrbsPlayersAndFiresThreeGroundWaves()
+        public void MortarStormOrbsPlayersAndFiresThreeGroundWaves()
         {
             Game.Start();
             CharacterBody brother = StandInHost.SpawnBrother(true);
@@ -202,7 +202,7 @@ namespace BetterMithrix.Tests
         }
 
         [Fact]
-        public void J34_GiftGivesNoItemButGravityOrbsOfAtLeastASecond()
+        public void GiftGivesNoItemButGravityOrbsOfAtLeastASecond()
         {
             Game.Start();
             CharacterBody brother = StandInHost.SpawnBrother(true);
