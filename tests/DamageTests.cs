@@ -11,7 +11,7 @@ namespace BetterMithrix.Tests
     {
         static CharacterBody Golem() => StandInHost.SpawnCharacter(StandInHost.LunarGolemMaster, Vector3.zero);
 
-        // 10000 full health, as the job's numbers assume.
+        // 10000 full health, as the damage cap's worked example in Main assumes.
         static CharacterBody Big(CharacterBody b)
         {
             b.baseMaxHealth = 10000f;

@@ -196,8 +196,8 @@ namespace RoR2
             if (adaptive)
             {
                 // Each hit adds armor for the share of full health it took, up to the cap.
-                float num = damage / fullCombinedHealth * 100f * 30f;
-                adaptiveArmorValue = Mathf.Min(adaptiveArmorValue + num, 400f);
+                float armorGain = damage / fullCombinedHealth * 100f * 30f;
+                adaptiveArmorValue = Mathf.Min(adaptiveArmorValue + armorGain, 400f);
             }
             float damageDealt = damage;
             float absorbed = Mathf.Min(shield, damageDealt);
