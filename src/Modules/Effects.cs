@@ -314,7 +314,6 @@ namespace BetterMithrix.Modules
         /// </summary>
         public static void Recolor(this GameObject thingToColor, Color color1, Color color2, float colorTemp = 0f, bool colorMesh = true)
         {
-            bool trails = true;
             foreach (var particle in thingToColor.GetComponentsInChildren<ParticleSystem>())
             {
                 var main = particle.main;
